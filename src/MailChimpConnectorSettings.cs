@@ -65,4 +65,14 @@ public class MailChimpConnectorSettings : ISettings
     /// Gets or sets the serial number of the plugin
     /// </summary>
     public string? SerialNumber { get; set; }
+
+    /// <summary>
+    /// Gets or sets the base address of MailChimp API; empty to use the address of the API key's data centre
+    /// </summary>
+    public string ApiUrl { get; set; }
+
+    /// <summary>
+    /// Gets or sets the address of the licence server
+    /// </summary>
+    public string LicenceServerUrl { get; set; }
 }

@@ -129,7 +129,7 @@ public class MailChimpPlugin : BasePlugin, IMiscPlugin
         await _settingService.DeleteSettingAsync<MailChimpConnectorSettings>();
 
         // locales
-        await InstallLocaleResources.UnInstallAsync("");
+        await InstallLocaleResources.UnInstallAsync("Misc.MailChimp");
 
         await base.UninstallAsync();
     }

@@ -47,6 +47,7 @@ namespace MelveVo.Plugin.Misc.MailChimp.Logger
                 try
                 {
                     var fileInfo = new FileInfo(ResolveLogFilePath());
+                    Directory.CreateDirectory(fileInfo.DirectoryName);
                     if (fileInfo.Exists && fileInfo.Length > MaxFileSizeBytes)
                         fileInfo.Delete();
         

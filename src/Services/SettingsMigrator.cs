@@ -35,7 +35,7 @@ public static class SettingsMigrator
       .Select(static property => property.Name)
       .Append("clientId")
       .ToDictionary(static name => name.ToLowerInvariant(), static name => name);
-    var newPrefix = "Misc.MailChimp.";
+    var newPrefix = $"{nameof(MailChimpConnectorSettings)}.";
     var existingSettings = allSettings
       .Where(x => x.Name?.StartsWith(newPrefix, StringComparison.OrdinalIgnoreCase) == true)
       .Select(static setting => (Name: setting.Name.ToLowerInvariant(), setting.StoreId))

@@ -32,12 +32,12 @@ public class SchemaMigration : Migration
         Create.Index("IX_ZENDATRA_MCSynchronizationRecord_EntityId")
             .OnTable(_tableName)
                 .OnColumn(nameof(MailChimpSynchronizationRecord.EntityId)).Ascending()
-                .OnColumn(nameof(MailChimpSynchronizationRecord.EntityType)).Ascending();
+                .OnColumn(nameof(MailChimpSynchronizationRecord.EntityTypeId)).Ascending();
 
         Create.Index("IX_ZENDATRA_MCSynchronizationRecord_Type")
             .OnTable(_tableName)
-                .OnColumn(nameof(MailChimpSynchronizationRecord.EntityId)).Ascending()
-                .OnColumn(nameof(MailChimpSynchronizationRecord.ExternalSystemId)).Ascending();
+                .OnColumn(nameof(MailChimpSynchronizationRecord.EntityTypeId)).Ascending()
+                .OnColumn(nameof(MailChimpSynchronizationRecord.OperationTypeId)).Ascending();
     }
 
     /// <summary>
