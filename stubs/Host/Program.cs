@@ -168,8 +168,15 @@ public static class HostProgram
                 using var scope = app.Services.CreateScope();
                 foreach (var task in await scope.ServiceProvider.GetRequiredService<IScheduleTaskService>().GetAllTasksAsync())
                 {
-                    if (task.Enabled && (task.LastStartUtc ?? DateTime.MinValue).AddSeconds(task.Seconds) <= DateTime.UtcNow)
-                        await RunTaskAsync(scope.ServiceProvider, task).ContinueWith(run => app.Logger.LogWarning(run.Exception, "Task {Name}", task.Name), TaskContinuationOptions.OnlyOnFaulted);
+                    try
+                    {
+                        if (task.Enabled && (task.LastStartUtc ?? DateTime.MinValue).AddSeconds(task.Seconds) <= DateTime.UtcNow)
+                            await RunTaskAsync(scope.ServiceProvider, task);
+                    }
+                    catch (Exception exception)
+                    {
+                        app.Logger.LogWarning(exception, "Task {Name}", task.Name);
+                    }
                 }
             }
         }));
