@@ -78,5 +78,14 @@ public class PluginTests
         Assert.Equal("50", shop.Setting("MailChimpConnectorSettings.BatchOperationNumber"));
         Assert.Null(shop.Setting("MailChimpSettings.ApiKey"));
         Assert.Null(shop.Setting("MailChimpSettings.BatchOperationNumber"));
+
+        //with the other team's plug-in installed, its credentials stay
+        (await shop.Client.PostAsync("host/uninstall", null)).EnsureSuccessStatusCode();
+        File.WriteAllText(shop.PluginsFile, """{"NopTeam.Misc.MailChimp":"4.70"}""");
+        await shop.StartHostAsync("--Settings:MailChimpSettings.ApiKey=old-key", "--Settings:MailChimpSettings.BatchOperationNumber=70");
+
+        Assert.Equal("old-key", shop.Setting("MailChimpConnectorSettings.ApiKey"));
+        Assert.Equal("old-key", shop.Setting("MailChimpSettings.ApiKey"));
+        Assert.Null(shop.Setting("MailChimpSettings.BatchOperationNumber"));
     }
 }

@@ -56,7 +56,7 @@ public static class SettingsMigrator
 
     var nopTeamPlugin = await pluginService.GetPluginDescriptorBySystemNameAsync<IPlugin>("NopTeam.Misc.MailChimp");
     var nopTeamPluginInstalled = nopTeamPlugin is not null;
-    var projections = oldSettings.Where(x => !nopTeamPluginInstalled || _nopTeamProprietarySettings.Contains(x.Name[OlgPrefix.Length..].ToLowerInvariant())).ToList();
+    var projections = oldSettings.Where(x => !nopTeamPluginInstalled || !_nopTeamProprietarySettings.Contains(x.Name[OlgPrefix.Length..].ToLowerInvariant())).ToList();
     if (projections.Any())
       await settingService.DeleteSettingsAsync(projections);
 

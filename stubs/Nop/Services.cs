@@ -165,7 +165,7 @@ namespace Nop.Services.Plugins
         Task<PluginDescriptor> GetPluginDescriptorBySystemNameAsync<TPlugin>(string systemName, LoadPluginsMode loadMode = LoadPluginsMode.InstalledOnly) where TPlugin : class, IPlugin;
     }
 
-    /// <summary>The plug-in described by the plugin.json beside the host; installed versions kept in a JSON file that the host names</summary>
+    /// <summary>The plug-in described by the plugin.json beside the host; installed versions, of other plug-ins too, kept in a JSON file that the host names</summary>
     public class PluginService : IPluginService
     {
         public static string InstalledPluginsFilePath { get; set; } = "plugins.json";
@@ -182,8 +182,10 @@ namespace Nop.Services.Plugins
         public Task<PluginDescriptor> GetPluginDescriptorBySystemNameAsync<TPlugin>(string systemName, LoadPluginsMode loadMode = LoadPluginsMode.InstalledOnly) where TPlugin : class, IPlugin
         {
             var descriptor = Descriptor;
+            if (!descriptor.SystemName.Equals(systemName, StringComparison.OrdinalIgnoreCase))
+                descriptor = new PluginDescriptor { SystemName = systemName };
             descriptor.Installed = InstalledVersions.ContainsKey(descriptor.SystemName);
-            var found = descriptor.SystemName.Equals(systemName, StringComparison.OrdinalIgnoreCase)
+            var found = (descriptor.Installed || descriptor.Version != null)
                 && (loadMode == LoadPluginsMode.All || descriptor.Installed == (loadMode == LoadPluginsMode.InstalledOnly));
             return Task.FromResult(found ? descriptor : null);
         }
