@@ -182,10 +182,11 @@ namespace Nop.Services.Plugins
         public Task<PluginDescriptor> GetPluginDescriptorBySystemNameAsync<TPlugin>(string systemName, LoadPluginsMode loadMode = LoadPluginsMode.InstalledOnly) where TPlugin : class, IPlugin
         {
             var descriptor = Descriptor;
-            if (!descriptor.SystemName.Equals(systemName, StringComparison.OrdinalIgnoreCase))
+            var isThisPlugin = descriptor.SystemName.Equals(systemName, StringComparison.OrdinalIgnoreCase);
+            if (!isThisPlugin)
                 descriptor = new PluginDescriptor { SystemName = systemName };
             descriptor.Installed = InstalledVersions.ContainsKey(descriptor.SystemName);
-            var found = (descriptor.Installed || descriptor.Version != null)
+            var found = (isThisPlugin || descriptor.Installed)
                 && (loadMode == LoadPluginsMode.All || descriptor.Installed == (loadMode == LoadPluginsMode.InstalledOnly));
             return Task.FromResult(found ? descriptor : null);
         }
