@@ -30,7 +30,7 @@ namespace MelveVo.Plugin.Misc.MailChimp.Services
 		private readonly IRepository<ProductAttributeCombination> _combinationRepository;
 		private readonly IRepository<ShoppingCartItem> _shoppingCartItemRepository;
 		private readonly IRepository<GenericAttribute> _genericAttributeRepository;
-		private int? _registredRoleId;
+		private int? _registeredRoleId;
 
 		#endregion Fields
 
@@ -68,7 +68,7 @@ namespace MelveVo.Plugin.Misc.MailChimp.Services
 		/// <returns>Task</returns>
 		private async Task<int> GetRegisteredRoleIdAsync()
 		{
-			return _registredRoleId
+			return _registeredRoleId
 				??= (await _customerService.GetCustomerRoleBySystemNameAsync(NopCustomerDefaults.RegisteredRoleName))?.Id ?? 0;
 		}
 
@@ -86,7 +86,7 @@ namespace MelveVo.Plugin.Misc.MailChimp.Services
 		{
 			var result = new List<TEntity>();
 
-			foreach (var chunk in ids.Where(id => id > 0).Distinct().Chunk(500))
+			foreach (var chunk in ids.Where(id => id > 0).Distinct().Chunk(BatchSize))
 			{
 				var query = repository.Table.Where(e => chunk.Contains(e.Id));
 
@@ -111,7 +111,7 @@ namespace MelveVo.Plugin.Misc.MailChimp.Services
 				.Where(email => !string.IsNullOrWhiteSpace(email))
 				.Select(email => email.Trim())
 				.Distinct(System.StringComparer.OrdinalIgnoreCase)
-				.Chunk(500);
+				.Chunk(BatchSize);
 		}
 
 		/// <summary>
@@ -120,8 +120,7 @@ namespace MelveVo.Plugin.Misc.MailChimp.Services
 		/// <returns>Task.</returns>
 		public virtual async Task<IList<int>> GetAllSubscriptionIdsAsync()
 		{
-			var ids = await _subscriptionRepository.Table.Select(p => p.Id).ToListAsync();
-			return ids;
+			return await _subscriptionRepository.Table.Select(p => p.Id).ToListAsync();
 		}
 
 		/// <summary>
@@ -141,8 +140,7 @@ namespace MelveVo.Plugin.Misc.MailChimp.Services
 							  customer.Email != string.Empty
 						select customer.Id;
 
-			var ids = await query.Distinct().ToListAsync();
-			return ids;
+			return await query.Distinct().ToListAsync();
 		}
 
 		/// <summary>
@@ -151,12 +149,10 @@ namespace MelveVo.Plugin.Misc.MailChimp.Services
 		/// <returns>Task.</returns>
 		public virtual async Task<IList<int>> GetAllProductIdsAsync()
 		{
-			var ids = await _productRepository.Table
+			return await _productRepository.Table
 				.Where(p => !p.Deleted)
 				.Select(p => p.Id)
 				.ToListAsync();
-
-			return ids;
 		}
 
 		/// <summary>
@@ -165,12 +161,10 @@ namespace MelveVo.Plugin.Misc.MailChimp.Services
 		/// <returns>Task.</returns>
 		public virtual async Task<IList<int>> GetAllOrderIdsAsync()
 		{
-			var ids = await _orderRepository.Table
+			return await _orderRepository.Table
 				.Where(p => !p.Deleted)
 				.Select(p => p.Id)
 				.ToListAsync();
-
-			return ids;
 		}
 
 		/// <summary>
@@ -254,7 +248,7 @@ namespace MelveVo.Plugin.Misc.MailChimp.Services
 			var registeredRoleId = await GetRegisteredRoleIdAsync();
 			var result = new HashSet<int>();
 
-			foreach (var chunk in customerIds.Where(id => id > 0).Distinct().Chunk(500))
+			foreach (var chunk in customerIds.Where(id => id > 0).Distinct().Chunk(BatchSize))
 			{
 				var ids = await _customerRoleMappingRepository.Table
 					.Where(m => m.CustomerRoleId == registeredRoleId && chunk.Contains(m.CustomerId))
@@ -330,7 +324,7 @@ namespace MelveVo.Plugin.Misc.MailChimp.Services
 		{
 			var result = new Dictionary<(int CustomerId, int StoreId), (int Count, decimal Total)>();
 
-			foreach (var chunk in customerIds.Where(id => id > 0).Distinct().Chunk(500))
+			foreach (var chunk in customerIds.Where(id => id > 0).Distinct().Chunk(BatchSize))
 			{
 				var stats = await _orderRepository.Table
 					.Where(order => !order.Deleted && chunk.Contains(order.CustomerId))
@@ -359,13 +353,11 @@ namespace MelveVo.Plugin.Misc.MailChimp.Services
 		{
 			const int cartTypeId = (int)ShoppingCartType.ShoppingCart;
 
-			var ids = await _shoppingCartItemRepository.Table
+			return await _shoppingCartItemRepository.Table
 				.Where(item => item.ShoppingCartTypeId == cartTypeId)
 				.Select(item => item.CustomerId)
 				.Distinct()
 				.ToListAsync();
-
-			return ids;
 		}
 
 		/// <summary>
@@ -378,7 +370,7 @@ namespace MelveVo.Plugin.Misc.MailChimp.Services
 			const int cartTypeId = (int)ShoppingCartType.ShoppingCart;
 			var result = new List<ShoppingCartItem>();
 
-			foreach (var chunk in customerIds.Where(id => id > 0).Distinct().Chunk(500))
+			foreach (var chunk in customerIds.Where(id => id > 0).Distinct().Chunk(BatchSize))
 			{
 				var items = await _shoppingCartItemRepository.Table
 					.Where(item => item.ShoppingCartTypeId == cartTypeId && chunk.Contains(item.CustomerId))
@@ -400,7 +392,7 @@ namespace MelveVo.Plugin.Misc.MailChimp.Services
 			const string keyGroup = nameof(Customer);
 			var result = new Dictionary<int, CustomerProfile>();
 
-			foreach (var chunk in customerIds.Where(id => id > 0).Distinct().Chunk(500))
+			foreach (var chunk in customerIds.Where(id => id > 0).Distinct().Chunk(BatchSize))
 			{
 				var query = _genericAttributeRepository.Table
 					.Where(attribute => attribute.KeyGroup == keyGroup && chunk.Contains(attribute.EntityId));
