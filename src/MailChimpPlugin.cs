@@ -80,7 +80,7 @@ public class MailChimpPlugin : BasePlugin, IMiscPlugin
         if (string.IsNullOrEmpty(settings.WebhookKey))
             settings.WebhookKey = Guid.NewGuid().ToString("N");
         settings.SerialNumber ??= string.Empty;
-        settings.Version = 101;
+        settings.Version = PluginLog.ReleaseVersion;
 
         await _settingService.SaveSettingAsync(settings);
 
@@ -144,9 +144,9 @@ public class MailChimpPlugin : BasePlugin, IMiscPlugin
         await SettingsMigrator.MigrateAsync(_settingService, EngineContext.Current.Resolve<IPluginService>(), false);
         var settings = await _settingService.LoadSettingAsync<MailChimpConnectorSettings>();
 
-        if (settings.Version < 101)
+        if (settings.Version < PluginLog.ReleaseVersion)
         {
-            settings.Version = 101;
+            settings.Version = PluginLog.ReleaseVersion;
             if (string.IsNullOrEmpty(settings.WebhookKey))
                 settings.WebhookKey = Guid.NewGuid().ToString("N");
 

@@ -33,11 +33,7 @@ namespace MelveVo.Plugin.Misc.MailChimp.Infrastructure
             services.AddScoped<IMailChimpQueryService, MailChimpQueryService>();
             services.AddScoped<TestDataPlugin>();
 
-            services.AddScoped(_ =>
-            {
-                var log = new ZENDATRALogger(true);
-                return log;
-            });
+            services.AddScoped(_ => new ZENDATRALogger(true));
         }
 
         /// <summary>
