@@ -11,9 +11,9 @@ public class SystemWarningCreatedEventConsumer : IConsumer<SystemWarningCreatedE
 {
     private readonly TestDataPlugin _testDataPlugin;
 
-    public SystemWarningCreatedEventConsumer(TestDataPlugin vsn)
+    public SystemWarningCreatedEventConsumer(TestDataPlugin testDataPlugin)
     {
-        _testDataPlugin = vsn;
+        _testDataPlugin = testDataPlugin;
     }
 
     public async Task HandleEventAsync(SystemWarningCreatedEvent eventMessage)

@@ -5,7 +5,7 @@ namespace MelveVo.Plugin.Misc.MailChimp.Services;
 
 public static class SettingsMigrator
 {
-  private const string OlgPrefix = "mailchimpsettings.";
+  private const string OldPrefix = "mailchimpsettings.";
   private const string NewPrefix = "Misc.MailChimp";
   private static volatile bool _isCached;
   private static readonly string[] _nopTeamProprietarySettings = new[] { "apikey", "bigcommercestore", "bigcommercetoken", "clientid", "clientsecret" };
@@ -15,7 +15,7 @@ public static class SettingsMigrator
     if (_isCached && !force)
       return false;
 
-    if (await settingService.GetSettingAsync($"{OlgPrefix}connection") is not null)
+    if (await settingService.GetSettingAsync($"{OldPrefix}connection") is not null)
     {
       // Already migrated
       _isCached = true;
@@ -23,7 +23,7 @@ public static class SettingsMigrator
     }
 
     var allSettings = await settingService.GetAllSettingsAsync();
-    var oldSettings = allSettings.Where(x => x.Name?.StartsWith(OlgPrefix, StringComparison.OrdinalIgnoreCase) == true).ToList();
+    var oldSettings = allSettings.Where(x => x.Name?.StartsWith(OldPrefix, StringComparison.OrdinalIgnoreCase) == true).ToList();
     if (!oldSettings.Any())
     {
       _isCached = true;
@@ -44,7 +44,7 @@ public static class SettingsMigrator
     var migratedCount = 0;
     foreach (var setting in oldSettings)
     {
-      if (!supportedProperties.TryGetValue(setting.Name[OlgPrefix.Length..].ToLowerInvariant(), out var property))
+      if (!supportedProperties.TryGetValue(setting.Name[OldPrefix.Length..].ToLowerInvariant(), out var property))
         continue;
       var newName = newPrefix + property;
       if (existingSettings.Contains((newName.ToLowerInvariant(), setting.StoreId)))
@@ -56,9 +56,9 @@ public static class SettingsMigrator
 
     var nopTeamPlugin = await pluginService.GetPluginDescriptorBySystemNameAsync<IPlugin>("NopTeam.Misc.MailChimp");
     var nopTeamPluginInstalled = nopTeamPlugin is not null;
-    var projections = oldSettings.Where(x => !nopTeamPluginInstalled || !_nopTeamProprietarySettings.Contains(x.Name[OlgPrefix.Length..].ToLowerInvariant())).ToList();
-    if (projections.Any())
-      await settingService.DeleteSettingsAsync(projections);
+    var settingsToDelete = oldSettings.Where(x => !nopTeamPluginInstalled || !_nopTeamProprietarySettings.Contains(x.Name[OldPrefix.Length..].ToLowerInvariant())).ToList();
+    if (settingsToDelete.Any())
+      await settingService.DeleteSettingsAsync(settingsToDelete);
 
     await settingService.ClearCacheAsync();
     _isCached = true;

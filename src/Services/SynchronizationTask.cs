@@ -20,7 +20,7 @@ namespace MelveVo.Plugin.Misc.MailChimp.Services
             ISettingService settingService,
             MailChimpManager mailChimpManager,
             MailChimpConnectorSettings mailChimpSettings,
-            TestDataPlugin vsn,
+            TestDataPlugin testDataPlugin,
             ZENDATRALogger zendatraLogger)
         {
             _pluginService = pluginService;
@@ -28,15 +28,15 @@ namespace MelveVo.Plugin.Misc.MailChimp.Services
             _mailChimpManager = mailChimpManager;
             _mailChimpSettings = mailChimpSettings;
 
-            _testData = vsn;
+            _testData = testDataPlugin;
             _zendatraLogger = zendatraLogger;
         }
 
         public async Task ExecuteAsync()
         {
-            var pluginDescriptorPlugin = await _pluginService.GetPluginDescriptorBySystemNameAsync<IPlugin>
-                (PluginLog.SystemName, Nop.Services.Plugins.LoadPluginsMode.InstalledOnly);
-            if (pluginDescriptorPlugin == null)
+            var pluginDescriptor = await _pluginService.GetPluginDescriptorBySystemNameAsync<IPlugin>
+                (PluginLog.SystemName, LoadPluginsMode.InstalledOnly);
+            if (pluginDescriptor == null)
                 return;
 
             if (await SettingsMigrator.MigrateAsync(_settingService, _pluginService))
