@@ -29,6 +29,7 @@ public class MailChimpApiStandIn(IHttpClientFactory httpClientFactory, IConfigur
     private readonly Dictionary<string, JObject> _items = [];
     private readonly Dictionary<string, byte[]> _batchResults = [];
     private Task _batchQueue = Task.CompletedTask;
+    private Task _webhookQueue = Task.CompletedTask;
 
     public static WebApplication Build(string[] args)
     {
@@ -65,7 +66,8 @@ public class MailChimpApiStandIn(IHttpClientFactory httpClientFactory, IConfigur
     private void PostForm(string url, Dictionary<string, string> form)
     {
         form["fired_at"] = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
-        _ = httpClientFactory.CreateClient().PostAsync(url, new FormUrlEncodedContent(form)).ContinueWith(_ => { });
+        //webhooks go out one after another, in the order their changes came
+        _webhookQueue = _webhookQueue.ContinueWith(_ => httpClientFactory.CreateClient().PostAsync(url, new FormUrlEncodedContent(form))).Unwrap().ContinueWith(_ => { });
     }
 
     /// <summary>Posts a list webhook's form for a member change to the list's webhooks that want it from that source</summary>
